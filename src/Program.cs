@@ -1,5 +1,4 @@
 using zenmerio.rdr;
-using zenmerio.rdr.domain.interfaces;
 using zenmerio.rdr.domain.models;
 using System;
 using System.Linq;
@@ -453,7 +452,7 @@ namespace rdrjob
         }
         #endregion
         #region UebMethods
-        private static UebWrapper GetUEB
+        internal static UebWrapper GetUEB
         {
             get
             {

@@ -1,16 +1,10 @@
 using zenmerio.rdr.common;
 using zenmerio.rdr.domain.dtos.New;
-using zenmerio.rdr.domain.dtos.New.storage.Lun;
 using zenmerio.rdr.domain.models;
-using zenmerio.rdr.ueb.connectors;
 using zenmerio.rdr.ueb.dtos;
-using zenmerio.rdr.vmware.Connectors;
-using zenmerio.rdr.domain.New.states;
 using zenmerio.rdr.ueb;
 using Newtonsoft.Json;
-using zenmerio.rdr.common.Connectors;
 using zenmerio.rdr.domain;
-using zenmerio.rdr.domain.infrastructure.soap;
 using zenmerio.rdr.vmware;
 
 namespace rdrjob.Management

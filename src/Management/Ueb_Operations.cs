@@ -4,10 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using zenmerio.rdr.common;
 using zenmerio.rdr.domain.dtos.New;
-using zenmerio.rdr.domain.dtos.New.storage.Lun;
 using zenmerio.rdr.domain.models;
 using zenmerio.rdr.hyperv;
-using zenmerio.rdr.ueb.connectors;
 using zenmerio.rdr.ueb.dtos;
 using zenmerio.rdr.vmware;
 
@@ -268,6 +266,15 @@ namespace rdrjob.Management
 
                 return ret;
             }
+        }
+
+        /// <summary>
+        /// Stop IR outside a test (the step lists are expression trees, which take no optional
+        /// arguments).
+        /// </summary>
+        public bool StopIR(bool ignore_wir, bool deleteVM)
+        {
+            return StopIR(ignore_wir, deleteVM, false);
         }
 
         /// <summary>
