@@ -87,9 +87,7 @@ namespace rdrjob
                 logDirectory = Path.Combine(Directory.GetCurrentDirectory(), "logs");
             }
 
-            // "hh" is the 12-hour clock with no AM/PM marker, so 14:05 gives "02.05", the same as
-            // 02:05.
-            string date = DateTime.Now.ToString("yyyy.MM.dd_hh.mm");
+            string date = DateTime.Now.ToString("yyyy.MM.dd_HH.mm");
             string logFileName = $"rdrjob_{jobId}_{operation}_{date}.log";
             string logFilePath = Path.Combine(logDirectory, logFileName);            
             Logger.Init(logFilePath,false);

@@ -1,4 +1,4 @@
-using System.Linq;
+using System;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using zenmerio.rdr.domain.models;
@@ -9,13 +9,17 @@ namespace rdrjob.Tests
     /// <summary>The operations, each run as a user runs it.</summary>
     public class JobsTests
     {
+        /// <summary>
+        /// Run in Madrid: the replica's last recovery point is the instant of its Unix timestamp,
+        /// and the log is named with the 24-hour clock.
+        /// </summary>
         [Fact]
         public void Test_OnVMware_RunsEveryStepAndLeavesTheJobReady()
         {
             using (var rig = new Rig())
             {
                 rig.StartRdrd();
-                Assert.Equal(0, rig.Run("7 test"));
+                Assert.Equal(0, rig.Run("7 test", "Europe/Madrid"));
 
                 var session = rig.Session(7);
                 Assert.Equal("Success", (string)session["result"]);
@@ -27,6 +31,11 @@ namespace rdrjob.Tests
                 var job = rig.RdrdJob(7);
                 Assert.Equal("Ready", (string)job["status"]);
                 Assert.All(job["vms"], vm => Assert.True((int)vm["rpo"] > 0));
+                Assert.Equal(1765580400, new DateTimeOffset((DateTime)job["vms"][2]["last_rp"]).ToUnixTimeSeconds());
+
+                var posted = Assert.Single(rig.PostedSessions());
+                var start = TimeZoneInfo.ConvertTime((DateTime)posted["start_time"], TimeZoneInfo.FindSystemTimeZoneById("Europe/Madrid"));
+                Assert.Contains(start.ToString("_HH."), (string)posted["debug_trace"]);
             }
         }
 

@@ -215,11 +215,11 @@ namespace rdrjob.Management
                                 replicaId = replica.replica_id;
                                 recoveryPoint = lastReplica.snap_id;
 
-                                DateTime dtRet = new System.DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local);
-                                // timestamp is Unix seconds, counted here from a 1970 epoch marked
-                                // as local time. For example, "86400" gives 1970-01-02 00:00.
+                                DateTime dtRet = new System.DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                                // timestamp is Unix seconds, counted from the 1970 epoch in UTC and
+                                // kept in local time. For example, "86400" gives 1970-01-02 00:00 UTC.
                                 // int.Parse throws on a non-numeric value, which fails this VM.
-                                vm.last_rp = dtRet.AddSeconds(int.Parse(lastReplica.timestamp));
+                                vm.last_rp = dtRet.AddSeconds(int.Parse(lastReplica.timestamp)).ToLocalTime();
                                 vm.failover_id = lastReplica.backup_id.ToString();
                             }
                             else
