@@ -66,11 +66,6 @@ namespace Microsoft.Owin.Hosting
             private void Serve(HttpListenerContext context)
             {
                 var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), context.Request.Url);
-                if (context.Request.HasEntityBody)
-                    request.Content = new StreamContent(context.Request.InputStream);
-                foreach (string name in context.Request.Headers)
-                    if (!request.Headers.TryAddWithoutValidation(name, context.Request.Headers.GetValues(name)) && request.Content != null)
-                        request.Content.Headers.TryAddWithoutValidation(name, context.Request.Headers.GetValues(name));
                 using (HttpResponseMessage response = _server.SendAsync(request, CancellationToken.None).Result)
                 {
                     context.Response.StatusCode = (int)response.StatusCode;
