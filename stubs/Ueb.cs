@@ -117,6 +117,8 @@ namespace zenmerio.rdr.ueb
 
         public UebReplicaRecoveryPoint GetLastReplica(int replicaId) { return Find(_data.recovery_points, replicaId)?.LastOrDefault(); }
 
+        public List<UebReplicaRecoveryPoint> GetReplicaRecoveryPoints(int replicaId) { return Find(_data.recovery_points, replicaId); }
+
         private bool HasBackup(int instanceId, string backupId)
         {
             return Find(_data.backups, instanceId)?.Any(b => b.backup_id.ToString() == backupId) == true;
@@ -139,7 +141,7 @@ namespace zenmerio.rdr.ueb
 
         public string StartReplicaAudit(int replicaId, string recoveryPoint, int timeoutSec)
         {
-            return Act(_data.recovery_points.ContainsKey(replicaId), "StartReplicaAudit replica " + replicaId, "/replica/" + replicaId + "/" + recoveryPoint);
+            return Act(GetReplicaRecoveryPoints(replicaId)?.Any(p => p.snap_id == recoveryPoint) == true, "StartReplicaAudit replica " + replicaId, "/replica/" + replicaId + "/" + recoveryPoint);
         }
 
         public void StopIR(int instanceId, short vmType, bool deleteVM, string irType, int timeoutSec)

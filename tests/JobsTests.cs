@@ -89,6 +89,25 @@ namespace rdrjob.Tests
             }
         }
 
+        /// <summary>
+        /// The replica keeps the backup id of its first failover; a newer recovery point came since.
+        /// </summary>
+        [Fact]
+        public void Failover_Again_AuditsTheRecoveryPointOfTheStoredBackup()
+        {
+            using (var rig = new Rig())
+            {
+                rig.Job(7)["vms"][2]["failover_id"] = "7001";
+                ((JArray)rig.Ueb["recovery_points"]["31"]).Add(JObject.Parse("{ \"snap_id\": \"snap-31-2\", \"timestamp\": \"1765584000\", \"backup_id\": 7002 }"));
+                rig.StartRdrd();
+                Assert.Equal(0, rig.Run("7 failover"));
+
+                var session = rig.Session(7);
+                Assert.Equal("Success", (string)session["result"]);
+                Assert.Contains("StartReplicaAudit replica 31 -> /replica/31/snap-31-1", Log(session));
+            }
+        }
+
         [Fact]
         public void Commit_AfterFailover_CommitsTheVMsAndLeavesTheJobReady()
         {

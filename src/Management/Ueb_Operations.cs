@@ -224,9 +224,9 @@ namespace rdrjob.Management
                             }
                             else
                             {
-                                // On a repeated real failover, the stored failover_id is reused as
-                                // the snapshot id to audit.
-                                recoveryPoint = vm.failover_id;
+                                // On a repeated real failover, the recovery point whose backup id is
+                                // the stored failover_id is audited again.
+                                recoveryPoint = GetUEB.GetReplicaRecoveryPoints(replicaId)?.FirstOrDefault(p => p.backup_id.ToString() == vm.failover_id)?.snap_id;
                             }
 
                             if (recoveryPoint == null)
@@ -474,24 +474,25 @@ namespace rdrjob.Management
 
             Logger.Information("Start (UpdateBackupCertified)");
 
+            bool ret = true;
             foreach (var vm in _job.vms)
             {
                 Logger.Information(string.Format("  [{0}] SetBackupCertified(backupid={1},vm_state={2})", vm.name, vm.failover_id, vm.vm_state));
                 try
                 {
-                    // The first failure returns false at once. Later VMs are skipped, earlier ones
-                    // stay certified, and the exception is not logged.
+                    // A failure is logged and fails the step; the other VMs are still certified.
                     GetUEB.SetBackupCertified(vm.failover_id, (int)vm.vm_state);
                 }
-                catch
+                catch (Exception e)
                 {
-                    return false;
+                    Logger.Error(e);
+                    ret = false;
                 }
             }
 
             Logger.Information("Stop (UpdateBackupCertified)");
 
-            return true;
+            return ret;
         }
     }
 }
