@@ -24,7 +24,7 @@ namespace rdrjob.Management
         /// </summary>
         const int IRTIMEOUTSEC = 900;
 
-        private job_ueb _jobSan { get { return this._job as job_ueb; } }
+        private job_ueb _jobUeb { get { return this._job as job_ueb; } }
 
         public Ueb_Operations(job job)
             : base(job)
