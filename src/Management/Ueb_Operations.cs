@@ -107,14 +107,14 @@ namespace rdrjob.Management
                                     // The per-VM resource pool and datastore override the profile
                                     // values only when they are set. Empty strings fall back to
                                     // the profile values.
-                                    string default_ds = _job.profile.resource_pool_ref;
-                                    if (!string.IsNullOrEmpty(vm.resource_pool_ref)) default_ds = vm.resource_pool_ref;
+                                    string resourcePool = _job.profile.resource_pool_ref;
+                                    if (!string.IsNullOrEmpty(vm.resource_pool_ref)) resourcePool = vm.resource_pool_ref;
 
                                     string datastore = _job.profile.datastore_name;
                                     if (!string.IsNullOrEmpty(vm.datastore_name)) datastore = vm.datastore_name;
 
                                     //start IR, returning the moref to know what VM to attach in netbotz view
-                                    vm.vm_ref = GetUEB.StartIR_Vim(uebIp, vm.instance_id, vm.failover_id, _job.profile.host_ref, name, datastore, default_ds, IRTIMEOUTSEC);
+                                    vm.vm_ref = GetUEB.StartIR_Vim(uebIp, vm.instance_id, vm.failover_id, _job.profile.host_ref, name, datastore, resourcePool, IRTIMEOUTSEC);
                                     Logger.Information(string.Format("  [{0}] StartIR completed as {1} - VM moref ({2})", vm.name, name, vm.vm_ref));
                                     break;
 
@@ -215,11 +215,11 @@ namespace rdrjob.Management
                                 replicaId = replica.replica_id;
                                 recoveryPoint = lastReplica.snap_id;
 
-                                DateTime dtRet = new System.DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                                DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                                 // timestamp is Unix seconds, counted from the 1970 epoch in UTC and
                                 // kept in local time. For example, "86400" gives 1970-01-02 00:00 UTC.
                                 // int.Parse throws on a non-numeric value, which fails this VM.
-                                vm.last_rp = dtRet.AddSeconds(int.Parse(lastReplica.timestamp)).ToLocalTime();
+                                vm.last_rp = epoch.AddSeconds(int.Parse(lastReplica.timestamp)).ToLocalTime();
                                 vm.failover_id = lastReplica.backup_id.ToString();
                             }
                             else
