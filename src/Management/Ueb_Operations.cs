@@ -261,10 +261,8 @@ namespace rdrjob.Management
                 // The phase succeeds if any VM succeeded, or if every VM was skipped as Cancelled.
                 // An empty VM list also counts as success, because All is true on an empty
                 // sequence.
-                bool ret = node.SubSteps.Any(a => a.Result == JobResult.Success)
+                return node.SubSteps.Any(a => a.Result == JobResult.Success)
                     || node.SubSteps.All(a => a.Result == JobResult.Cancelled);
-
-                return ret;
             }
         }
 
@@ -304,10 +302,10 @@ namespace rdrjob.Management
                             case ServerType.vmware:
                                 // vm_type is sent as its numeric enum value. The ir type string
                                 // tells VMware and Hyper-V cleanup apart.
-                                GetUEB.StopIR(vm.instance_id, (short)(int)vm.vm_type, deleteVM, "vm_ir", IRTIMEOUTSEC);
+                                GetUEB.StopIR(vm.instance_id, (short)vm.vm_type, deleteVM, "vm_ir", IRTIMEOUTSEC);
                                 break;
                             case ServerType.hyperv:
-                                GetUEB.StopIR(vm.instance_id, (short)(int)vm.vm_type, deleteVM, "hv_ir", IRTIMEOUTSEC);
+                                GetUEB.StopIR(vm.instance_id, (short)vm.vm_type, deleteVM, "hv_ir", IRTIMEOUTSEC);
                                 break;
                         }
 

@@ -50,8 +50,7 @@ namespace rdrjob.Rdrd
             // cannot tell a missing job from a failed call.
             if (res.IsSuccessStatusCode)
             {
-                var job = res.Content.ReadAsAsync<job>().Result;
-                return job;
+                return res.Content.ReadAsAsync<job>().Result;
             }
             else return null;
         }
@@ -67,9 +66,8 @@ namespace rdrjob.Rdrd
             var put_response = _httpClient.PutAsJsonAsync<List<VMDto>>(string.Format("api/jobs/status?jobid={0}&status={1}", jobid, status), vms).Result;
             if (!put_response.IsSuccessStatusCode)
             {
-                var message = put_response.ReasonPhrase;
                 // Only the reason phrase is kept; the response body is discarded.
-                throw new Exception(message);
+                throw new Exception(put_response.ReasonPhrase);
             }
         }//updatejobstatus
 
@@ -80,8 +78,7 @@ namespace rdrjob.Rdrd
             var put_response_rxo = _httpClient.PutAsJsonAsync<job>("api/jobs/updatecompliance", job).Result;
             if (!put_response_rxo.IsSuccessStatusCode)
             {
-                var message = put_response_rxo.ReasonPhrase;
-                throw new Exception(message);
+                throw new Exception(put_response_rxo.ReasonPhrase);
             }
         }
 
@@ -92,13 +89,11 @@ namespace rdrjob.Rdrd
             var response = _httpClient.PostAsJsonAsync("api/sessions", session).Result;
             if (!response.IsSuccessStatusCode)
             {
-                var message = response.ReasonPhrase;
-                throw new Exception(message);
+                throw new Exception(response.ReasonPhrase);
             }
             else
             {
-                var id = response.Content.ReadAsAsync<job_session>().Result;
-                return id;
+                return response.Content.ReadAsAsync<job_session>().Result;
             }
         }
 
